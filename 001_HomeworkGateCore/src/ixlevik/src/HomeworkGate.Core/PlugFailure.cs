@@ -1,0 +1,11 @@
+namespace HomeworkGate.Core;
+
+/// <summary>A setup step that failed: what went wrong, and what to do about it.</summary>
+public sealed partial class PlugFailure : Exception
+{
+    public PlugStep Step { get; }
+
+    public string What { get; }
+
+    public string Fix { get; }
+}
