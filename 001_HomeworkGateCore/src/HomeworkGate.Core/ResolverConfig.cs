@@ -93,6 +93,5 @@ public static partial class ResolverConfig
         return kept;
     }
 
-    [GeneratedRegex(@"^(?!-)[a-z0-9-]{1,63}(?<!-)(\.(?!-)[a-z0-9-]{1,63}(?<!-))+$")]
-    private static partial Regex Domain();
+    private static Regex Domain() => new(@"^(?!-)[a-z0-9-]{1,63}(?<!-)(\.(?!-)[a-z0-9-]{1,63}(?<!-))+$");
 }

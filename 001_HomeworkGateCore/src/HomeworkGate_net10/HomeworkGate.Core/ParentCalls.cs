@@ -103,7 +103,7 @@ public static class ParentCalls
         {
             HttpStatusCode.NotFound => new ParentCodeRefused("no_code", "No parent code is set yet. A parent sets one on the parent page, under Devices."),
             HttpStatusCode.Forbidden => new ParentCodeRefused("wrong", "That’s not the parent code."),
-            HttpStatusCode.TooManyRequests => new ParentCodeRefused("wait", said ?? "Too many wrong codes. Try again in a while."),
+            (HttpStatusCode)429 => new ParentCodeRefused("wait", said ?? "Too many wrong codes. Try again in a while."),
             HttpStatusCode.Conflict => new ParentCodeRefused("nobody", said ?? "The parent who set this code isn’t in the household any more."),
             _ => new ParentCodeRefused("unreachable", said ?? Unchecked((int)response.StatusCode)),
         };
@@ -121,7 +121,7 @@ public static class ParentCalls
     }
 
     // The server's own wording, when its answer carries one.
-    private static async Task<string?> Said(HttpResponseMessage response, CancellationToken ct)
+    internal static async Task<string?> Said(HttpResponseMessage response, CancellationToken ct)
     {
         try
         {

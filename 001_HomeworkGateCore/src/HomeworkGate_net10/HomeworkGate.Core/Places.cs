@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 
 namespace HomeworkGate.Core;
@@ -69,12 +70,12 @@ public sealed class Places
         string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         if (profile.Length > 3)
         {
-            line = line.Replace(profile, "%USERPROFILE%", StringComparison.OrdinalIgnoreCase);
+            line = Regex.Replace(line, Regex.Escape(profile), "%USERPROFILE%", RegexOptions.IgnoreCase);
         }
         string user = Environment.UserName;
         if (user.Length > 2)
         {
-            line = line.Replace("\\Users\\" + user, "\\Users\\%USERNAME%", StringComparison.OrdinalIgnoreCase);
+            line = Regex.Replace(line, Regex.Escape("\\Users\\" + user), "\\Users\\%USERNAME%", RegexOptions.IgnoreCase);
         }
         return line;
     }

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace HomeworkGate.Core;
 
 public sealed record DohBlock(string Program, IReadOnlyList<string> Addresses)
@@ -25,13 +27,11 @@ public sealed record WindowsFolders(string Windows, string ProgramFiles, string 
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
         localAppData ?? "", appData ?? "");
 
-    public string Expand(string path) => path
-        .Replace("%windir%", Windows, StringComparison.OrdinalIgnoreCase)
-        .Replace("%ProgramFiles(x86)%", ProgramFilesX86, StringComparison.OrdinalIgnoreCase)
-        .Replace("%ProgramFiles%", ProgramFiles, StringComparison.OrdinalIgnoreCase)
-        .Replace("%ProgramData%", ProgramData, StringComparison.OrdinalIgnoreCase)
-        .Replace("%LocalAppData%", LocalAppData, StringComparison.OrdinalIgnoreCase)
-        .Replace("%AppData%", AppData, StringComparison.OrdinalIgnoreCase);
+    public string Expand(string path) => new[]
+        {
+            ("%windir%", Windows), ("%ProgramFiles(x86)%", ProgramFilesX86), ("%ProgramFiles%", ProgramFiles),
+            ("%ProgramData%", ProgramData), ("%LocalAppData%", LocalAppData), ("%AppData%", AppData),
+        }.Aggregate(path, (p, r) => Regex.Replace(p, Regex.Escape(r.Item1), r.Item2.Replace("$", "$$"), RegexOptions.IgnoreCase));
 
     /// <summary>Inside Windows, Program Files, or Program Files (x86).</summary>
     public bool AdminOnly(string path) => new[] { Windows, ProgramFiles, ProgramFilesX86 }

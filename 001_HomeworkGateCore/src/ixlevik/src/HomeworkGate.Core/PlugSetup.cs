@@ -106,7 +106,7 @@ public sealed class PlugSetup(ShellyClient shelly, IWifiControl wifi, Api api, s
                 "Plug it in again: its light blinks while it waits. Then try again.");
         }
 
-        if (!await Settles(async () => await Try(() => shelly.InfoAsync("192.168.33.1")) != null))
+        if (!await Settles(async () => await Try(() => shelly.InfoAsync(ShellyClient.OwnNetworkHost)) != null))
         {
             throw new PlugFailure(PlugStep.Join, "The plug’s own network didn’t answer.",
                 "Plug it in again: its light blinks while it waits. Then try again.");
@@ -116,14 +116,14 @@ public sealed class PlugSetup(ShellyClient shelly, IWifiControl wifi, Api api, s
     /// <summary>Sets the plug's Wi-Fi and waits until it reports an address there.</summary>
     private async Task<string?> JoinWifiAsync(string laptopNetwork, string password)
     {
-        await shelly.SetWifiAsync("192.168.33.1", laptopNetwork, password);
+        await shelly.SetWifiAsync(ShellyClient.OwnNetworkHost, laptopNetwork, password);
 
         string? ip = null;
         var joined = await Settles(async () =>
         {
             try
             {
-                var (state, plugIp) = await shelly.WifiStatusAsync("192.168.33.1");
+                var (state, plugIp) = await shelly.WifiStatusAsync(ShellyClient.OwnNetworkHost);
                 if (state != "got ip") return false;
                 ip = plugIp;
                 return true;
