@@ -33,8 +33,8 @@ internal sealed class SetupForm : Form
     private readonly LinkLabel _back = new() { Text = "Back", AutoSize = true, LinkColor = Look.Violet };
 
     // Set up for the student yourself: an email and a parent code, no code to carry over.
-    private readonly TextBox _email = new() { Width = 320, PlaceholderText = "Your email" };
-    private readonly TextBox _parentCode = new() { Width = 320, PlaceholderText = "Parent code", UseSystemPasswordChar = true };
+    private readonly TextBox _email = new() { Width = 320, AccessibleName = "Your email" };
+    private readonly TextBox _parentCode = new() { Width = 320, AccessibleName = "Parent code", UseSystemPasswordChar = true };
     private readonly Button _addByCode = Look.GoButton("Add this laptop");
 
     private string _poll = "", _name, _web = "https://family-setup.example", _pairCode = "", _pairLink = "";

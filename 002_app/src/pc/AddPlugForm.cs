@@ -131,7 +131,7 @@ internal sealed class AddPlugForm : Form
     /// <summary><see cref="ShellyClient.InfoAsync"/>, with null for a host that does not answer as Shelly.</summary>
     private async Task<ShellyInfo?> AskAsync(string host, CancellationToken stop)
     {
-        try { return await _shelly.InfoAsync(host, cancel: stop); }
+        try { return await _shelly.InfoAsync(host, ct: stop); }
         catch (ShellyException) { return null; }
     }
 
@@ -172,7 +172,7 @@ internal sealed class AddPlugForm : Form
         }
         catch (Exception e)
         {
-            _failure = new PlugFailure(PlugStep.Registered, e.Message, "Try again.");
+            _failure = new PlugFailure(PlugStep.Add, e.Message, "Try again.");
             _phase = Phase.Failed;
             _places.Log("plug: failed: " + e.Message, LogLevel.Error);
         }
@@ -337,7 +337,7 @@ internal sealed class AddPlugForm : Form
     private void Labelled(string label, TextBox box, string placeholder = "")
     {
         _body.Controls.Add(new Label { Text = label, AutoSize = true, ForeColor = Look.Muted, Font = Look.Font(10f, FontStyle.Bold), Margin = new Padding(0, 6, 0, 2) });
-        box.PlaceholderText = placeholder;
+        box.AccessibleName = placeholder;
         _body.Controls.Add(box);
     }
 

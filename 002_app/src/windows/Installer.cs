@@ -201,7 +201,7 @@ internal static class Installer
         using var carried = typeof(Installer).Assembly.GetManifestResourceStream("printer.exe");
         if (carried is null || !File.Exists(PrinterExe)) return;
         var fresh = Convert.ToHexString(await SHA256.HashDataAsync(carried));
-        await using (var installed = File.OpenRead(PrinterExe))
+        using (var installed = File.OpenRead(PrinterExe))
             if (Convert.ToHexString(await SHA256.HashDataAsync(installed)) == fresh) return;
         places.Log("update: a new printer program; restarting the printer", Microsoft.Extensions.Logging.LogLevel.Information);
         await StopPrinterAsync();

@@ -159,7 +159,7 @@ sealed class TrayContext : ApplicationContext
                 var waited = $"{(DateTime.UtcNow - job.Started).TotalSeconds:0}";
                 // Printing ends once the page is read, or once the site stops believing it will be: read how it ended.
                 if (job.Step == Core.PrintStep.Ready) _places.Log($"print: assignment {job.Id} read, {waited} s after printing", Microsoft.Extensions.Logging.LogLevel.Information);
-                if (job.Step == Core.PrintStep.Lost) _places.Log($"print: assignment {job.Id} couldn't be read, {waited} s after printing", Microsoft.Extensions.Logging.LogLevel.Warning);
+                if (job.Step == Core.PrintStep.Failed) _places.Log($"print: assignment {job.Id} couldn't be read, {waited} s after printing", Microsoft.Extensions.Logging.LogLevel.Warning);
             }
         }
         catch (Core.PrintRefused by) when (by.Unlinked) { Unlinked(); }
@@ -218,7 +218,7 @@ sealed class TrayContext : ApplicationContext
             if (level == _microphone) return;
             _microphone = level;
             _places.Log($"voice: windows microphone access {level}",
-                level == Core.MicrophoneAccess.Open ? Microsoft.Extensions.Logging.LogLevel.Information
+                level == Core.MicrophoneAccess.Allowed ? Microsoft.Extensions.Logging.LogLevel.Information
                                                     : Microsoft.Extensions.Logging.LogLevel.Warning);
         }
         catch (Exception e)

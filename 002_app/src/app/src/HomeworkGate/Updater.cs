@@ -52,8 +52,8 @@ static class Updater
         var downloaded = Path.Combine(Dir, $"HomeworkGate-{offer.Build}.exe");
         try
         {
-            await using (var from = await http.GetStreamAsync(offer.Url))
-            await using (var to = File.Create(downloaded))
+            using (var from = await http.GetStreamAsync(offer.Url))
+            using (var to = File.Create(downloaded))
                 await from.CopyToAsync(to);
 
             if (!offer.Matches(downloaded)) return Refuse(places, downloaded, $"update: {offer.Build} doesn't match the feed's SHA-256; not installed");
@@ -80,7 +80,7 @@ static class Updater
         // The new build finishes the update: the printer, the lock service, and its record.
         using var after = Process.Start(new ProcessStartInfo(Installer.InstalledExe, "--after-update")
             { UseShellExecute = false, CreateNoWindow = true })!;
-        if (!after.WaitForExit(TimeSpan.FromMinutes(3)) || after.ExitCode != 0)
+        if (!after.WaitForExit(180000) || after.ExitCode != 0)
             places.Log($"update: {offer.Build} is in place but didn't finish setting up (exit {(after.HasExited ? after.ExitCode : -1)})",
                 Microsoft.Extensions.Logging.LogLevel.Error);
         return 0;

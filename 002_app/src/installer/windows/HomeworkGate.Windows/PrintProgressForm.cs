@@ -124,7 +124,7 @@ internal sealed class PrintProgressForm :Form
       var (headline, detail)= PrintJobs.Line(job, now);
       if (_headline.Text!= headline) _headline.Text= headline;
       if (_detail.Text!= detail) _detail.Text= detail;
-      _open.Visible= job.Step== PrintStep.NeedsYou;
+      _open.Visible= job.Step== PrintStep.Ready;
     }
   }
 }

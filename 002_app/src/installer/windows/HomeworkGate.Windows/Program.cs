@@ -21,7 +21,7 @@ internal static class Program
   [STAThread]
   private static int Main(string[] args)
   {
-    ApplicationConfiguration.Initialize();
+    Application.EnableVisualStyles();
     var places= Places.Default();
     var mode= args.FirstOrDefault()?? "";
 
