@@ -152,7 +152,7 @@ class Handler(BaseHTTPRequestHandler):
         if call == "config":
             child = house["child"] if device["assigned"] else ""
             return self.answer(200, {"child": {"name": child} if child else None,
-                                     "nextdns_profile": house["nextdns_profile"], "local_filter": house["local_filter"]})
+                                     "nextdns_profile": house["nextdns_profile"] or None, "local_filter": house["local_filter"]})
         if call == "print" and method == "POST":
             if not device["assigned"]:
                 return self.answer(409, {"error": "Nobody uses this laptop yet."})

@@ -43,7 +43,7 @@ public sealed record ChildName([property: JsonPropertyName("name")] string Name)
 
 public sealed record DeviceConfig(
     [property: JsonPropertyName("child")] ChildName? Child,
-    [property: JsonPropertyName("nextdns_profile")] string NextDnsProfile,
+    [property: JsonPropertyName("nextdns_profile")] string? NextDnsProfile,
     [property: JsonPropertyName("local_filter")] bool LocalFilter);
 
 public sealed record Pairing(

@@ -50,7 +50,7 @@ internal static class Look
         {
             Text = text,
             AutoSize = true,
-            MinimumSize = new Size(180, 44),
+            Size = new Size(180, 44),
             Padding = new Padding(12, 0, 12, 0),
             FlatStyle = FlatStyle.Flat,
             BackColor = Violet,

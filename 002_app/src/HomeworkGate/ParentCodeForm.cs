@@ -19,7 +19,7 @@ internal sealed class ParentCodeForm : Form
     private readonly CancellationTokenSource _stop = new();
     private readonly TextBox _code = new() { Width = 240, UseSystemPasswordChar = true, Location = new Point(32, 110) };
     private readonly Button _ok = Look.GoButton("Continue");
-    private readonly Label _said = new() { AutoSize = false, Width = 400, Height = 64, Location = new Point(32, 200) };
+    private readonly Label _said = new() { AutoSize = false, Width = 540, Height = 64, Location = new Point(32, 200) };
     private readonly LinkLabel _ask = new() { Text = "No code to hand? Ask a parent by a link", AutoSize = true, LinkColor = Look.Violet, Location = new Point(32, 270) };
 
     /// <summary>The approval, once there is one.</summary>
@@ -41,7 +41,7 @@ internal sealed class ParentCodeForm : Form
         MaximizeBox = false;
         MinimizeBox = false;
         StartPosition = FormStartPosition.CenterParent;
-        ClientSize = new Size(470, 320);
+        ClientSize = new Size(600, 320);
         Icon = Look.TrayIcon(true);
 
         var title = new Label { Text = "A parent’s code to " + what, AutoSize = true, Font = Look.Font(15f, FontStyle.Bold), Location = new Point(30, 28) };
