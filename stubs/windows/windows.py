@@ -75,7 +75,9 @@ def sc(args):
                 time.sleep(1)
                 service["pid"] = pid_of(service)
             else:
-                runner = ["mono"] if command[0].lower().endswith(".exe") else []
+                with open(command[0], "rb") as f:
+                    first = f.readline()
+                runner = first[2:].decode().split() if first.startswith(b"#!") else ["mono"]
                 out = open(os.path.join(HOME, name + ".out"), "a")
                 service["pid"] = subprocess.Popen(runner + command, stdout=out, stderr=out, start_new_session=True,
                                                   cwd=os.path.dirname(os.path.abspath(command[0]))).pid

@@ -6,7 +6,9 @@ using System.Text.Json.Serialization;
 namespace HomeworkGate.Core;
 
 // The server said no. ``Unlinked``: this laptop's token isn't linked to a household any more.
-public sealed class PrintRefused(HttpStatusCode status, string message) : Exception(message)
+// A refusal is a failed request, so a caller that only knows those (setup's check of a laptop set
+// up before) treats it as one.
+public sealed class PrintRefused(HttpStatusCode status, string message) : HttpRequestException(message)
 {
     public HttpStatusCode Status { get; } = status;
 
