@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-ins for the Windows programs that Homework Gate runs: sc.exe, icacls, powershell.exe,
 schtasks.exe, cmd.exe, explorer.exe, and the shell's URL opener (xdg-open under Mono). Each is a link
-to this file. Each logs its call to $HG_STUBS_STATE/windows.log and keeps what Windows would keep
+to this file, which stubs/run makes. Each logs its call to $HG_STUBS_STATE/windows.log and keeps what Windows would keep
 (services, printers, DNS, firewall rules, tasks) in $HG_STUBS_STATE/windows.json. It answers as Windows
 does where the program reads the answer; `sc start` launches the registered program.
 """
