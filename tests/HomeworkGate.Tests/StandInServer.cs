@@ -14,13 +14,20 @@ public sealed class StandInServer : IDisposable
     public readonly HttpClient Http = new();
     private readonly Process _process;
 
-    public StandInServer()
+    /// A free port on this machine, as host:port.
+    public static string Loopback()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        Url = $"http://127.0.0.1:{port}";
+        return $"127.0.0.1:{port}";
+    }
+
+    public StandInServer()
+    {
+        Url = "http://" + Loopback();
+        var port = Url.Split(':').Last();
         var state = Path.Combine(Path.GetTempPath(), $"hg-server-{Guid.NewGuid():N}.json");
         _process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Repo, "stubs", "server", "server.py")}\" --port {port} --state \"{state}\"")
             { UseShellExecute = false, RedirectStandardOutput = true })!;

@@ -18,7 +18,7 @@ public sealed class ShellyException(string message, bool locked = false) : Excep
 public sealed class ShellyClient(HttpClient http)
 {
     /// The address every plug runs its own network on, whatever its name.
-    public static readonly string OwnNetworkHost = Environment.GetEnvironmentVariable("HG_PLUG_HOST") ?? "192.168.33.1";
+    public static string OwnNetworkHost => Environment.GetEnvironmentVariable("HG_PLUG_HOST") ?? "192.168.33.1";
 
     /// Name of the script on the plug.
     public const string ScriptName = "Homework Gate";
