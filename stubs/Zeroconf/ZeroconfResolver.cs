@@ -44,11 +44,14 @@ public static class ZeroconfResolver
             catch (SocketException) when (tries < retries) { await Task.Delay(retryDelayMilliseconds, cancellationToken); }
         }
         var until = DateTime.UtcNow + (scanTime == default ? TimeSpan.FromSeconds(2) : scanTime);
+        Task<UdpReceiveResult>? receive = null;
         while (DateTime.UtcNow < until && !cancellationToken.IsCancellationRequested)
         {
-            var receive = udp.ReceiveAsync();
+            receive = udp.ReceiveAsync();
             if (await Task.WhenAny(receive, Task.Delay(until - DateTime.UtcNow, cancellationToken)) != receive) break;
-            foreach (var (name, type, data, start, message) in Records((await receive).Buffer))
+            var answer = await receive;
+            receive = null;
+            foreach (var (name, type, data, start, message) in Records(answer.Buffer))
             {
                 var at = start;
                 if (type == 12 && string.Equals(name, protocol.TrimEnd('.'), StringComparison.OrdinalIgnoreCase))
@@ -67,6 +70,7 @@ public static class ZeroconfResolver
                 else if (type == 1 && data.Length == 4) addresses[name] = new IPAddress(data).ToString();
             }
         }
+        _ = receive?.ContinueWith(r => r.Exception, TaskScheduler.Default); // the socket closes under it
         foreach (var target in targets)
             if (addresses.TryGetValue(target.Key, out var ip)) hosts[target.Value].IPAddress = hosts[target.Value].Id = ip;
         return hosts.Values.ToList();

@@ -70,9 +70,14 @@ def rpc(method, params):
             joins = in_range(config["sta"]["ssid"]) and config["sta"].get("pass") == A.password
             if joins and not STATE["on_wifi"]:
                 STATE["on_wifi"] = True
-                threading.Thread(target=serve, args=(A.address,), daemon=True).start()
+                serve(A.address)
         if "ap" in config:
             STATE["ap_enabled"] = config["ap"]["enable"]
+            with open(A.wifi_state) as f:
+                wifi = json.load(f)
+            wifi["in_range"] = [n for n in wifi.get("in_range", []) if n != A.id or STATE["ap_enabled"]]
+            with open(A.wifi_state, "w") as f:
+                json.dump(wifi, f)
         return {"restart_required": False}
     if method == "Wifi.GetStatus":
         return {"status": "got ip", "sta_ip": A.address} if STATE["on_wifi"] else {"status": "disconnected", "sta_ip": None}
@@ -100,7 +105,7 @@ def rpc(method, params):
 
 def serve(address):
     host, port = address.rsplit(":", 1)
-    ThreadingHTTPServer((host, int(port)), Handler).serve_forever()
+    threading.Thread(target=ThreadingHTTPServer((host, int(port)), Handler).serve_forever, daemon=True).start()
 
 
 def name(text):
@@ -144,10 +149,7 @@ def main():
     STATE = {"on_wifi": A.on_wifi, "sta": None, "ap_enabled": not A.on_wifi, "scripts": {}, "switch": {}}
     save()
     threading.Thread(target=announce, daemon=True).start()
-    if A.on_wifi:
-        threading.Thread(target=serve, args=(A.address,), daemon=True).start()
-    else:
-        threading.Thread(target=serve, args=(A.own,), daemon=True).start()
+    serve(A.address if A.on_wifi else A.own)
     print(f"plug {A.id} on {A.address if A.on_wifi else A.own}", flush=True)
     while True:
         time.sleep(3600)
