@@ -9,7 +9,7 @@ What it does follows the name it was saved under.
    blocked-names.txt beside its config: a blocked name is refused, any other is looked up here.
  - nextdns: records install and uninstall in nextdns.log beside it.
 """
-import fnmatch, json, os, re, socket, struct, subprocess, sys, time
+import fnmatch, json, os, shlex, socket, struct, subprocess, sys, time
 from http.server import BaseHTTPRequestHandler, HTTPServer
 
 SELF = os.path.abspath(sys.argv[0])
@@ -96,7 +96,7 @@ def dnscrypt(args):
                  "start": ["start dnscrypt-proxy"], "stop": ["stop dnscrypt-proxy"],
                  "restart": ["stop dnscrypt-proxy", "start dnscrypt-proxy"], "uninstall": ["delete dnscrypt-proxy"]}[verb]
         for step in steps:
-            subprocess.run(["sc.exe"] + __import__("shlex").split(step))
+            subprocess.run(["sc.exe"] + shlex.split(step))
         return 0
     resolve(os.path.dirname(config))
 
