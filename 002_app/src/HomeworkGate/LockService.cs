@@ -64,7 +64,7 @@ internal sealed class LockService : ServiceBase
                 rules = await new Api(_http, device.Server).CheckInAsync(device.Token, _report, Updater.Me);
                 rules.Save(LocalFilter.RulesFile);
             }
-            catch (Exception e) when (e is HttpRequestException or TaskCanceledException or PrintRefused or JsonException)
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException)
             {
                 _places.Log("lock: couldn't check in, running on the saved rules: " + e.Message, LogLevel.Warning);
             }
