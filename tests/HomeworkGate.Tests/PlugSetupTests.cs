@@ -78,9 +78,10 @@ public sealed class PlugSetupTests(StandInServer server) : IClassFixture<StandIn
         Plug(Wifi(""));
         Assert.Equal(PlugStep.Join, (await Fails("offline@example.com", new PlugPlan(fresh, "TV", "", "secret"))).Step);
 
-        Wifi("Home");
+        var wifi = Wifi("Home");
         var wrong = await Fails("wrongpass@example.com", new PlugPlan(fresh, "TV", "", "not it"));
         Assert.Equal((PlugStep.Wifi, "The plug didn’t join Home."), (wrong.Step, wrong.What));
+        Assert.Equal("Home", JsonNode.Parse(File.ReadAllText(wifi))!["joined"]!.GetValue<string>());
 
         var locked = Plug(Wifi("Home"), "--on-wifi", "--auth");
         var info = await new ShellyClient(server.Http).InfoAsync(locked);

@@ -28,7 +28,7 @@ public static class PlugFinder
     /// <summary>Whether a Wi-Fi network is a plug's own one.</summary>
     public static bool IsPlugNetwork(string? ssid)
     {
-        return ssid!.StartsWith("shelly", StringComparison.OrdinalIgnoreCase);
+        return ssid?.StartsWith("shelly", StringComparison.OrdinalIgnoreCase) == true;
     }
 
     /// <summary>The plug's <c>.local</c> name.</summary>

@@ -27,12 +27,21 @@ public sealed class PlugSetup(ShellyClient shelly, IWifiControl wifi, Api api, s
                     "Join your Wi-Fi, then try again.");
             }
 
-            await Step(PlugStep.Join, progress, "Its light stops blinking",
-                () => JoinOwnNetworkAsync(ssid));
-
             string? ip = null;
-            await Step(PlugStep.Wifi, progress, $"It’s on {home}",
-                async () => ip = await JoinWifiAsync(home, plan.WifiPassword));
+            try
+            {
+                await Step(PlugStep.Join, progress, "Its light stops blinking",
+                    () => JoinOwnNetworkAsync(ssid));
+
+                await Step(PlugStep.Wifi, progress, $"It’s on {home}",
+                    async () => ip = await JoinWifiAsync(home, plan.WifiPassword));
+            }
+            catch
+            {
+                // Whatever stopped it, the laptop goes back to its own Wi-Fi.
+                try { await wifi.LeaveAsync(home); } catch { }
+                throw;
+            }
 
             await Step(PlugStep.Back, progress, $"On {home} again",
                 () => LeaveOwnNetworkAsync(home));
