@@ -46,6 +46,23 @@ public sealed class ProgramJobsTests : IClassFixture<StandInServer>
     }
 
     [Fact]
+    public async Task Setup_carries_on_when_the_server_is_too_slow()
+    {
+        var slow = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); // takes the call, never answers
+        slow.Start();
+        Environment.SetEnvironmentVariable("HG_SERVER", "http://" + slow.LocalEndpoint);
+        var places = StandInServer.TempPlaces();
+        new Device("http://" + slow.LocalEndpoint, "token", "Sam", "Sam’s laptop", "").Save(places);
+        using var setup = new SetupForm(places, "Sam’s laptop");
+        Field<HttpClient>(setup, "_http").Timeout = TimeSpan.FromSeconds(1);
+        // A laptop linked before goes back to who is setting it up; pairing says that it stopped.
+        Assert.Null(await (Task<Device?>)setup.GetType().GetMethod("StillLinkedAsync", Inside)!.Invoke(setup, [])!);
+        await Call(setup, "PairAsync", false);
+        Assert.StartsWith("Setup stopped", Field<Label>(setup, "_status").Text);
+        slow.Stop();
+    }
+
+    [Fact]
     public async Task The_parent_code_form_lets_a_parent_through_and_says_why_it_does_not()
     {
         var places = StandInServer.TempPlaces();
@@ -57,6 +74,12 @@ public sealed class ProgramJobsTests : IClassFixture<StandInServer>
         Field<TextBox>(form, "_code").Text = "4242";
         await Call(form, "CheckAsync");
         Assert.Equal(DialogResult.OK, form.DialogResult);
+
+        // A page where the answer should be, as a captive portal gives.
+        using var misled = (ParentCodeForm)Activator.CreateInstance(typeof(ParentCodeForm), Inside, null, [places, device with { Server = server.Url + "/inbox?" }, "remove Homework Gate", false], null)!;
+        Field<TextBox>(misled, "_code").Text = "4242";
+        await Call(misled, "CheckAsync");
+        Assert.StartsWith("Couldn’t reach Homework Gate", Field<Label>(misled, "_said").Text);
     }
 
     [Fact]

@@ -102,6 +102,11 @@ internal sealed class ParentCodeForm : Form
             Say(e.Message, Color.FromArgb(179, 59, 41));
         }
         catch (OperationCanceledException) { }
+        catch (Exception e) when (e is HttpRequestException or System.Text.Json.JsonException)
+        {
+            _places.Log("parent: code check failed: " + e.Message, LogLevel.Warning);
+            Say("Couldn’t reach Homework Gate: " + e.Message, Color.FromArgb(179, 59, 41));
+        }
         finally { _ok.Enabled = true; }
     }
 

@@ -196,7 +196,7 @@ internal sealed class SetupForm : Form
             var linked = await WaitForParentAsync(openSignIn);
             if (linked is not null) await FinishAsync(linked);
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (_stop.IsCancellationRequested) { }
         catch (Exception e) { Failed(e); }
         finally { _pairing = false; }
     }
@@ -237,7 +237,7 @@ internal sealed class SetupForm : Form
             _status.Text = said;
             _places.Log("setup: parent code refused", LogLevel.Warning);
         }
-        catch (HttpRequestException e)
+        catch (Exception e) when (e is HttpRequestException || e is OperationCanceledException && !_stop.IsCancellationRequested)
         {
             _status.ForeColor = Color.FromArgb(179, 59, 41);
             _status.Text = "Couldn’t reach Homework Gate: " + e.Message;
@@ -319,7 +319,7 @@ internal sealed class SetupForm : Form
             _places.Log($"setup finished ({(linked.LocalFilter ? "local filter" : "NextDNS")}, assigned: {(linked.Assigned ? "yes" : "no")})");
             Succeeded = true;
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (_stop.IsCancellationRequested) { }
         catch (Exception e) { Failed(e); }
     }
 
@@ -408,7 +408,7 @@ internal sealed class SetupForm : Form
             refreshed.Save(_places);
             return refreshed;
         }
-        catch (HttpRequestException)
+        catch (Exception e) when (e is HttpRequestException || e is OperationCanceledException && !_stop.IsCancellationRequested)
         {
             return null;
         }
@@ -430,7 +430,9 @@ internal sealed class SetupForm : Form
 
             _code.Text = begun.Code;
             _codeHint.Text = "No app? They can go to\n" + (target?.Host ?? "family-setup.example") + "/add and type it.";
+            var shown = _qr.Image;
             _qr.Image = Qr(string.IsNullOrEmpty(begun.Link) ? begun.Code : begun.Link);
+            shown?.Dispose();
             _places.Log("setup: showing a code");
 
             if (openSignIn || signedIn)

@@ -38,6 +38,7 @@ internal static class Signature
         }
         finally
         {
+            Marshal.DestroyStructure<WintrustFileInfo>(filePtr);
             Marshal.FreeHGlobal(filePtr);
         }
     }

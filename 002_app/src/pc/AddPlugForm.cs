@@ -37,6 +37,7 @@ internal sealed class AddPlugForm : Form
     private readonly Dictionary<PlugStep, (Label Mark, Label Title, Label Detail)> _rows = new();
     private PlugFailure? _failure;
     private PlugAdded? _added;
+    private EventHandler? _enable;
 
     public AddPlugForm(Places places, Device device)
     {
@@ -267,8 +268,11 @@ internal sealed class AddPlugForm : Form
         }
         var go = Look.GoButton(isNew ? "Connect it" : "Add it");
         go.Margin = new Padding(0, 12, 0, 8);
-        _name.TextChanged += (_, _) => Enabled();
-        _password.TextChanged += (_, _) => Enabled();
+        _name.TextChanged -= _enable;
+        _password.TextChanged -= _enable;
+        _enable = (_, _) => Enabled();
+        _name.TextChanged += _enable;
+        _password.TextChanged += _enable;
         void Enabled() => go.Enabled = _name.Text.Trim().Length > 0 && (!isNew || _password.Text.Length > 0);
         Enabled();
         go.Click += async (_, _) => await ConnectAsync();
