@@ -61,7 +61,7 @@ public static class AppLock
         }
 
         // The program's own files, before any parent's additions.
-        foreach (var own_ in own) Add(own_, "Homework Gate", []);
+        foreach (var file in own) Add(file, "Homework Gate", []);
 
         // Always needed for Windows, updates, and system processes.
         foreach (var (pattern, why) in WindowsNeeds)

@@ -14,7 +14,7 @@ public static class PlugFinder
     public static async Task<List<(string Name, string Host)>> BrowseAsync(double seconds = 2, CancellationToken ct = default)
     {
         var hosts = await ZeroconfResolver.ResolveAsync("_shelly._tcp.local.", TimeSpan.FromSeconds(seconds), retries: 2, retryDelayMilliseconds: 2000, cancellationToken: ct);
-        var found = new List<(string, string)>();
+        var found = new List<(string Name, string Host)>();
         foreach (var host in hosts)
         {
             if (string.IsNullOrEmpty(host.IPAddress)) continue;
@@ -22,7 +22,7 @@ public static class PlugFinder
             var name = (host.DisplayName ?? host.Id ?? "").ToLowerInvariant();
             found.Add((name, port == 80 ? host.IPAddress : $"{host.IPAddress}:{port}"));
         }
-        return found.OrderBy(s => s.Item1).ToList();
+        return found.OrderBy(s => s.Name).ToList();
     }
 
     /// <summary>Whether a Wi-Fi network is a plug's own one.</summary>

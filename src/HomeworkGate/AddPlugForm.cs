@@ -185,15 +185,15 @@ internal sealed class AddPlugForm : Form
     private void Mark(PlugStep step, PlugStepState state, string detail)
     {
         if (!_rows.TryGetValue(step, out var row)) return;
-        var (char_, colour, description) = state switch
+        var (symbol, colour, titleColour) = state switch
         {
             PlugStepState.Working => ("…", Look.Ink, Look.Ink),
             PlugStepState.Done => ("✓", Look.Go, Look.Go),
             _ => ("✗", Bad, Bad),
         };
-        row.Mark.Text = char_;
+        row.Mark.Text = symbol;
         row.Mark.ForeColor = colour;
-        row.Title.ForeColor = description;
+        row.Title.ForeColor = titleColour;
         row.Detail.Text = detail;
         row.Detail.Visible = detail.Length > 0;
     }
@@ -221,10 +221,10 @@ internal sealed class AddPlugForm : Form
     private void DrawLooking()
     {
         Title("Add a plug");
-        Text_("Plug it into the wall, with the TV plugged into it. Its light blinks while it waits. This laptop is looking for it.");
+        Paragraph("Plug it into the wall, with the TV plugged into it. Its light blinks while it waits. This laptop is looking for it.");
         if (_wifi.Refused)
         {
-            Text_("To see a new plug, turn on Location for desktop apps. Windows counts a look at Wi-Fi names as location.", Bad);
+            Paragraph("To see a new plug, turn on Location for desktop apps. Windows counts a look at Wi-Fi names as location.", Bad);
             var open = Link("Open Location settings");
             open.LinkClicked += (_, _) => Start("ms-settings:privacy-location");
             _body.Controls.Add(open);
@@ -245,7 +245,7 @@ internal sealed class AddPlugForm : Form
             row.SetRowSpan(add, 2);
             _body.Controls.Add(row);
         }
-        Text_(_found.Count == 0
+        Paragraph(_found.Count == 0
             ? "Looking… Nothing yet. A new plug shows within a few seconds of being plugged in; one already on your Wi-Fi shows at once."
             : "Still looking for others.");
     }
@@ -258,13 +258,13 @@ internal sealed class AddPlugForm : Form
     {
         var isNew = _picked?.IsNew ?? false;
         Title("Name it");
-        Text_("It switches off while " + Child + " is locked and on while their free time is open.");
+        Paragraph("It switches off while " + Child + " is locked and on while their free time is open.");
         Labelled("Name", _name, "Living room plug");
         Labelled("What’s on it", _what, "the TV");
         if (isNew)
         {
             Labelled("Your Wi-Fi’s password" + (_home is { } home ? " for " + home : ""), _password);
-            Text_("Sent to the plug so it can join, and kept nowhere.");
+            Paragraph("Sent to the plug so it can join, and kept nowhere.");
         }
         var go = Look.GoButton(isNew ? "Connect it" : "Add it");
         go.Margin = new Padding(0, 12, 0, 8);
@@ -288,7 +288,7 @@ internal sealed class AddPlugForm : Form
     {
         var failed = _phase == Phase.Failed;
         Title(failed ? "It stopped" : "Connecting " + _name.Text.Trim());
-        Text_(failed ? "Nothing to undo: try again once it’s fixed." : "A minute or two. The laptop leaves your Wi-Fi for a moment to talk to the plug.");
+        Paragraph(failed ? "Nothing to undo: try again once it’s fixed." : "A minute or two. The laptop leaves your Wi-Fi for a moment to talk to the plug.");
         // Rows are remade on each draw but keep whatever they had been marked.
         var kept = _rows.ToDictionary(r => r.Key, r => (Mark: r.Value.Mark.Text, MarkColour: r.Value.Mark.ForeColor, TitleColour: r.Value.Title.ForeColor, Detail: r.Value.Detail.Text));
         _rows.Clear();
@@ -312,8 +312,8 @@ internal sealed class AddPlugForm : Form
         }
         if (_failure is { } failure)
         {
-            Text_(failure.What, Bad);
-            Text_(failure.Fix);
+            Paragraph(failure.What, Bad);
+            Paragraph(failure.Fix);
             var again = Look.GoButton("Try again");
             again.Margin = new Padding(0, 12, 0, 0);
             again.Click += (_, _) => { _rows.Clear(); StartLooking(); };
@@ -325,7 +325,7 @@ internal sealed class AddPlugForm : Form
     {
         _rows.Clear();
         Title((_added?.Device.Name ?? _name.Text.Trim()) + " is set up");
-        Text_("It’s off while " + Child + " is locked and on while their free time is open. Within a minute, Devices on the parent page shows what it sees: on and drawing, off, or nothing plugged into it.");
+        Paragraph("It’s off while " + Child + " is locked and on while their free time is open. Within a minute, Devices on the parent page shows what it sees: on and drawing, off, or nothing plugged into it.");
         var done = Look.GoButton("Done");
         done.Margin = new Padding(0, 12, 0, 8);
         done.Click += (_, _) => Close();
@@ -336,7 +336,7 @@ internal sealed class AddPlugForm : Form
     }
 
     private void Title(string text) => _body.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(510, 0), Font = Look.Font(20f, FontStyle.Bold), Margin = new Padding(0, 4, 0, 8) });
-    private void Text_(string text, Color? color = null) => _body.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(510, 0), ForeColor = color ?? Look.Muted, Margin = new Padding(0, 0, 0, 10) });
+    private void Paragraph(string text, Color? color = null) => _body.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new Size(510, 0), ForeColor = color ?? Look.Muted, Margin = new Padding(0, 0, 0, 10) });
 
     private void Labelled(string label, TextBox box, string placeholder = "")
     {

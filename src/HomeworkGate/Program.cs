@@ -45,7 +45,7 @@ internal static class Program
   {
     try
     {
-      var message= typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+      var metadata= typeof(Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
         .ToDictionary(a=> a.Key, a=> a.Value?? "");
       var process= service? "homework-gate-windows-lock": "homework-gate-windows";
       var version= typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?
@@ -54,8 +54,8 @@ internal static class Program
       // The server this device was set up for, where there is one yet. A device being set up has none, so the environment variable keeps working.
       var server= Device.Load(places)?.Server;
       var opt= new TelemetryOptions(
-        message.GetValueOrDefault("OTEL_EXPORTER_OTLP_ENDPOINT", ""),
-        message.GetValueOrDefault("OTEL_EXPORTER_OTLP_HEADERS", ""),
+        metadata.GetValueOrDefault("OTEL_EXPORTER_OTLP_ENDPOINT", ""),
+        metadata.GetValueOrDefault("OTEL_EXPORTER_OTLP_HEADERS", ""),
         process,
         version,
         HomeworkGate.Core.InstallId.Get(places),
