@@ -74,7 +74,7 @@ internal static class Installer
             }
             """);
         File.WriteAllText(Path.Combine(PrinterDir, "appsettings.Production.json"),
-            "{ \"Kestrel\": { \"Endpoints\": { \"Http\": { \"Url\": \"http://127.0.0.1:8631\" } } } }");
+            $$"""{ "Kestrel": { "Endpoints": { "Http": { "Url": "{{PrinterUrl}}" } } } }""");
 
         // create or update, so an update moves the service to the new copy
         if (Run("sc.exe", $"query {ServiceName}", check: false).Contains("FAILED 1060"))
@@ -91,7 +91,7 @@ internal static class Installer
             $existing = Get-Printer -Name '{{PrinterName}}' -ErrorAction SilentlyContinue
             if ($existing -and $existing.PortName -notlike '*8631*') { Remove-Printer -Name '{{PrinterName}}' }
             if (-not (Get-Printer -Name '{{PrinterName}}' -ErrorAction SilentlyContinue)) {
-              Add-Printer -Name '{{PrinterName}}' -IppURL 'http://127.0.0.1:8631/ipp/print'
+              Add-Printer -Name '{{PrinterName}}' -IppURL '{{PrinterUrl}}/ipp/print'
             }
             """);
     }

@@ -22,7 +22,7 @@ internal static class LocalFilter
     /// <summary>The resolver's program.</summary>
     public static string Program => Exe;
 
-    private static string Toml => Path.Combine(Dir, "dnscrypt-proxy.toml");
+    private static string Toml => Path.Combine(Dir, ResolverConfig.ConfigFile);
     /// <summary>Where the lock rules are kept beside the resolver.</summary>
     public static string RulesFile => Path.Combine(Dir, "rules.json");
     public static string DeviceFile => Path.Combine(Dir, "device.json");
@@ -45,7 +45,7 @@ internal static class LocalFilter
         await Installer.RetryAsync(() => Installer.Extract("dnscrypt-proxy.exe", Exe));
         Installer.Extract("dnscrypt-proxy-LICENSE.txt", Path.Combine(Dir, "LICENSE.txt"));
         File.WriteAllText(Toml, ResolverConfig.Toml());
-        if (!File.Exists(Path.Combine(Dir, "allowed-names.txt")))
+        if (!File.Exists(Path.Combine(Dir, ResolverConfig.AllowedFile)))
             // until the machine's first push, start from an empty setup lock
             Write(new LockRules(false, null, "", Array.Empty<string>(), Array.Empty<string>(), Array.Empty<AssistantAllow>(), 60, "setup"));
         File.WriteAllText(DeviceFile, JsonSerializer.Serialize(device));
@@ -62,8 +62,8 @@ internal static class LocalFilter
     public static void Write(LockRules rules)
     {
         var (allowed, blocked) = ResolverConfig.Files(rules, DateTimeOffset.UtcNow);
-        WriteIfChanged(Path.Combine(Dir, "allowed-names.txt"), allowed);
-        WriteIfChanged(Path.Combine(Dir, "blocked-names.txt"), blocked);
+        WriteIfChanged(Path.Combine(Dir, ResolverConfig.AllowedFile), allowed);
+        WriteIfChanged(Path.Combine(Dir, ResolverConfig.BlockedFile), blocked);
     }
 
     private static void WriteIfChanged(string path, string text)

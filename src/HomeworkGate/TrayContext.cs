@@ -208,10 +208,8 @@ sealed class TrayContext : ApplicationContext
         _microphoneAt = DateTime.UtcNow.AddMinutes(1);
         try
         {
-            var choice = @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone";
-            var apps = @"Software\Microsoft\Windows\CurrentVersion\CapabilityAccessManager\ConsentStore\microphone\NonPackaged";
-            using var lettingApps = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(choice);
-            using var desktopApps = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(apps);
+            using var lettingApps = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Core.Microphone.Key);
+            using var desktopApps = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(Core.Microphone.DesktopAppsKey);
             var level = Core.Microphone.Read(lettingApps?.GetValue("Value") as string,
                                              desktopApps?.GetValue("Value") as string);
             _microphoneUnread = false;
