@@ -79,7 +79,7 @@ public static class AppLock
             }
             else if (FullPath(app) && app.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             {
-                if (exists!(app)) Add(app, why, []);
+                if (exists(app)) Add(app, why, []);
             }
             else if (app.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
                      && app.IndexOfAny(['\\', '/']) < 0)

@@ -1,7 +1,7 @@
 namespace HomeworkGate.Core;
 
 /// <summary>A setup step that failed: what went wrong, and what to do about it.</summary>
-public sealed partial class PlugFailure : Exception
+public sealed class PlugFailure : Exception
 {
     public PlugFailure(PlugStep step, string what, string fix) : base(what)
     {

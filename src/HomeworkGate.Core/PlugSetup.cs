@@ -55,13 +55,13 @@ public sealed class PlugSetup(ShellyClient shelly, IWifiControl wifi, Api api, s
         }
 
         ShellyInfo? info = null;
-        await Step(PlugStep.Find, progress, $"It answers",
+        await Step(PlugStep.Find, progress, "It answers",
             async () => info = await WaitForAddressAsync(host));
 
         if (info!.AuthEnabled) { progress.Invoke(PlugStep.Script, PlugStepState.Failed, ""); throw Locked(); }
 
         PlugAdded? added = null;
-        await Step(PlugStep.Add, progress, plan.Found.IsNew ? $"In the household" : "In the household",
+        await Step(PlugStep.Add, progress, "In the household",
             async () =>
             {
                 try
@@ -78,7 +78,7 @@ public sealed class PlugSetup(ShellyClient shelly, IWifiControl wifi, Api api, s
                 }
             });
 
-        await Step(PlugStep.Script, progress, $"It follows the gate from now on",
+        await Step(PlugStep.Script, progress, "It follows the gate from now on",
             async () =>
             {
                 try { await shelly.InstallAsync(host, added!.Script); }

@@ -8,7 +8,7 @@ namespace HomeworkGate.Core;
 /// The config the lock runs locally: the dnscrypt-proxy config and its two name files.
 /// Fixed rather than parameterised: one fixed local configuration cannot itself be the
 /// thing that unlocks the network.
-public static partial class ResolverConfig
+public static class ResolverConfig
 {
     public const string ConfigFile = "dnscrypt-proxy.toml";
     public const string AllowedFile = "allowed-names.txt";

@@ -96,7 +96,7 @@ public static class Telemetry
 
         var exporterOptions = new OtlpExporterOptions();
         Configure(exporterOptions, settings);
-        var baseExporter = (BaseExporter<LogRecord>)new OtlpLogExporter(exporterOptions);
+        BaseExporter<LogRecord> baseExporter = new OtlpLogExporter(exporterOptions);
         if (wrap is not null) baseExporter = wrap(baseExporter);
 
         return LoggerFactory.Create(b => b.AddOpenTelemetry(options =>

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text;
 using HomeworkGate.Core;
+using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 
 namespace HomeworkGate;
@@ -112,7 +113,7 @@ internal static class Installer
         Run("sc.exe", $"stop {ServiceName}", check: false);
         await WaitUntilAsync(() => { var s = Run("sc.exe", $"query {ServiceName}", check: false);
             return s.Contains("STOPPED") || s.Contains("1060"); }, TimeSpan.FromSeconds(20));
-        foreach (var p in System.Diagnostics.Process.GetProcessesByName(ServiceName))
+        foreach (var p in Process.GetProcessesByName(ServiceName))
             try { p.Kill(); p.WaitForExit(5000); } catch { }
     }
 
@@ -203,7 +204,7 @@ internal static class Installer
         var fresh = Convert.ToHexString(await SHA256.HashDataAsync(carried));
         using (var installed = File.OpenRead(PrinterExe))
             if (Convert.ToHexString(await SHA256.HashDataAsync(installed)) == fresh) return;
-        places.Log("update: a new printer program; restarting the printer", Microsoft.Extensions.Logging.LogLevel.Information);
+        places.Log("update: a new printer program; restarting the printer", LogLevel.Information);
         await StopPrinterAsync();
         await RetryAsync(() => Extract("printer.exe", PrinterExe));
         Run("sc.exe", $"start {ServiceName}", check: false);

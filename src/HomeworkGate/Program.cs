@@ -58,7 +58,7 @@ internal static class Program
         metadata.GetValueOrDefault("OTEL_EXPORTER_OTLP_HEADERS", ""),
         process,
         version,
-        HomeworkGate.Core.InstallId.Get(places),
+        InstallId.Get(places),
         Telemetry.EnvironmentFor(server, Environment.GetEnvironmentVariable("HG_SERVER")),
         Telemetry.Arch());
 
@@ -136,7 +136,7 @@ internal static class Program
   public static int SetUpThenTray()
   {
     var setup= new ProcessStartInfo(Environment.ProcessPath!,
-      $"--install \"{$"{Environment.UserName}’s laptop"}\" {Environment.ProcessId}")
+      $"--install \"{Environment.UserName}’s laptop\" {Environment.ProcessId}")
     { UseShellExecute= true, Verb= "runas" };
     try
     {

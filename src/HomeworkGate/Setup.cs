@@ -417,12 +417,10 @@ internal sealed class SetupForm : Form
     /// <summary>Keep showing a code until a parent gives it to this laptop.</summary>
     private async Task<Device?> WaitForParentAsync(bool openSignIn)
     {
-        var name = _name;
-
         var signedIn = false;
         while (!_stop.IsCancellationRequested)
         {
-            var begun = await _api.StartPairingAsync(name, _stop.Token);
+            var begun = await _api.StartPairingAsync(_name, _stop.Token);
             _pairCode = begun.Code;
             _poll = begun.Poll;
             _pairLink = begun.Link ?? "";
@@ -454,7 +452,7 @@ internal sealed class SetupForm : Form
                 if (poll.Status == "linked" && poll.Token is { } token)
                 {
                     var config = await _api.ConfigAsync(token, _stop.Token);
-                    var device = new Device(Program.Server, token, config.Child?.Name ?? "", name, config.NextDnsProfile, _web, config.LocalFilter);
+                    var device = new Device(Program.Server, token, config.Child?.Name ?? "", _name, config.NextDnsProfile, _web, config.LocalFilter);
                     device.Save(_places);
                     return device;
                 }

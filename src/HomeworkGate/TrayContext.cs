@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Microsoft.Extensions.Logging;
 using Core = HomeworkGate.Core;
 
 namespace HomeworkGate;
@@ -72,7 +73,7 @@ sealed class TrayContext : ApplicationContext
             if (DateTime.UtcNow >= _microphoneAt) Microphone();
             foreach (var claimed in _spool.Collect())
             {
-                _places.Log("collected " + Path.GetFileName(claimed), Microsoft.Extensions.Logging.LogLevel.Information);
+                _places.Log("collected " + Path.GetFileName(claimed), LogLevel.Information);
                 _jobs.Sending(claimed, DateTime.UtcNow);
                 ShowProgress();
             }
@@ -114,24 +115,24 @@ sealed class TrayContext : ApplicationContext
                 _jobs.Sent(file, receipt, DateTime.UtcNow);
                 _places.Log(
                     $"print: sent {Path.GetFileName(file)} as assignment {receipt.Id} in {(DateTime.UtcNow - job.Started).TotalSeconds:0} s",
-                    Microsoft.Extensions.Logging.LogLevel.Information);
+                    LogLevel.Information);
             }
         }
         catch (Core.PrintRefused by) when (by.Unlinked)
         {
             // Someone pressed "set this laptop free" on the child's account: look again, and if it really is gone, stop.
-            _places.Log("print refused: this computer isn't linked", Microsoft.Extensions.Logging.LogLevel.Error);
+            _places.Log("print refused: this computer isn't linked", LogLevel.Error);
             Unlinked();
         }
         catch (Core.PrintRefused by)
         {
-            _places.Log($"print refused by the server ({(int)by.Status}), will retry: {by.Message}", Microsoft.Extensions.Logging.LogLevel.Error);
+            _places.Log($"print refused by the server ({(int)by.Status}), will retry: {by.Message}", LogLevel.Error);
             if (current is not null) _jobs.Waiting(current);
             _retryAt = DateTime.UtcNow.AddSeconds(60);  // all weekend is fine
         }
         catch (Exception e)
         {
-            _places.Log("send failed, will retry: " + e.Message, Microsoft.Extensions.Logging.LogLevel.Warning);
+            _places.Log("send failed, will retry: " + e.Message, LogLevel.Warning);
             if (current is not null) _jobs.Waiting(current);
             _retryAt = DateTime.UtcNow.AddSeconds(10);
         }
@@ -158,12 +159,12 @@ sealed class TrayContext : ApplicationContext
                 _jobs.Checked(job, status, DateTime.UtcNow);
                 var waited = $"{(DateTime.UtcNow - job.Started).TotalSeconds:0}";
                 // Printing ends once the page is read, or once the site stops believing it will be: read how it ended.
-                if (job.Step == Core.PrintStep.Ready) _places.Log($"print: assignment {job.Id} read, {waited} s after printing", Microsoft.Extensions.Logging.LogLevel.Information);
-                if (job.Step == Core.PrintStep.Failed) _places.Log($"print: assignment {job.Id} couldn't be read, {waited} s after printing", Microsoft.Extensions.Logging.LogLevel.Warning);
+                if (job.Step == Core.PrintStep.Ready) _places.Log($"print: assignment {job.Id} read, {waited} s after printing", LogLevel.Information);
+                if (job.Step == Core.PrintStep.Failed) _places.Log($"print: assignment {job.Id} couldn't be read, {waited} s after printing", LogLevel.Warning);
             }
         }
         catch (Core.PrintRefused by) when (by.Unlinked) { Unlinked(); }
-        catch (Exception e) { _places.Log("print: couldn't ask how a print is getting on: " + e.Message, Microsoft.Extensions.Logging.LogLevel.Warning); }
+        catch (Exception e) { _places.Log("print: couldn't ask how a print is getting on: " + e.Message, LogLevel.Warning); }
         finally
         {
             _following = false;
@@ -176,27 +177,27 @@ sealed class TrayContext : ApplicationContext
         try { await new Core.Api(_http, device.Server).CheckInAsync(device.Token, null, Updater.Me); }
         catch (Core.PrintRefused by) when (by.Unlinked)
         {
-            _places.Log("check-in refused: this computer isn't linked", Microsoft.Extensions.Logging.LogLevel.Error);
+            _places.Log("check-in refused: this computer isn't linked", LogLevel.Error);
             Unlinked();
         }
         catch (Exception e)
         {
             // It runs again in five minutes, so one failure is nothing.
-            _places.Log("check-in failed: " + e.Message, Microsoft.Extensions.Logging.LogLevel.Warning);
+            _places.Log("check-in failed: " + e.Message, LogLevel.Warning);
         }
     }
 
     private void RestartIntoUpdate()
     {
         // Hand over to the build that is on the disk: it starts its own tray, and this one goes.
-        _places.Log("tray: restarting into the new build", Microsoft.Extensions.Logging.LogLevel.Information);
+        _places.Log("tray: restarting into the new build", LogLevel.Information);
         try
         {
             Process.Start(new ProcessStartInfo(Installer.InstalledExe, "--tray") { UseShellExecute = false });
             _icon.Visible = false;
             ExitThread();
         }
-        catch (Exception e) { _places.Log("tray: couldn't restart into the new build: " + e.Message, Microsoft.Extensions.Logging.LogLevel.Error); }
+        catch (Exception e) { _places.Log("tray: couldn't restart into the new build: " + e.Message, LogLevel.Error); }
     }
 
     /// <summary>
@@ -216,8 +217,7 @@ sealed class TrayContext : ApplicationContext
             if (level == _microphone) return;
             _microphone = level;
             _places.Log($"voice: windows microphone access {level}",
-                level == Core.MicrophoneAccess.Allowed ? Microsoft.Extensions.Logging.LogLevel.Information
-                                                    : Microsoft.Extensions.Logging.LogLevel.Warning);
+                level == Core.MicrophoneAccess.Allowed ? LogLevel.Information : LogLevel.Warning);
         }
         catch (Exception e)
         {
@@ -225,7 +225,7 @@ sealed class TrayContext : ApplicationContext
             if (_microphoneUnread) return;
             _microphoneUnread = true;
             _places.Log("voice: couldn't read windows microphone access: " + e.Message,
-                Microsoft.Extensions.Logging.LogLevel.Warning);
+                LogLevel.Warning);
         }
     }
 
@@ -259,14 +259,14 @@ sealed class TrayContext : ApplicationContext
         if (!HomeworkForm.Available(out var why))
         {
             _places.Log("homework window: no web view on this laptop, opening the browser: " + why,
-                Microsoft.Extensions.Logging.LogLevel.Warning);
+                LogLevel.Warning);
             await OpenInBrowser(path);
             return;
         }
         if (_homework is null || _homework.IsDisposed)
         {
             _homework = new HomeworkForm(_places, web, () => Open(path));
-            if (_device is { } parentDevice) _homework.ParentPage = owner => ParentCodeForm.ParentPage(owner, _places, parentDevice);
+            _homework.ParentPage = owner => ParentCodeForm.ParentPage(owner, _places, device);
             _homework.FormClosed += delegate { _homework = null; };
         }
         var window = _homework;
@@ -292,12 +292,12 @@ sealed class TrayContext : ApplicationContext
         }
         catch (Exception e)
         {
-            _places.Log("homework window: couldn't sign him in: " + e.Message, Microsoft.Extensions.Logging.LogLevel.Warning);
+            _places.Log("homework window: couldn't sign him in: " + e.Message, LogLevel.Warning);
             window.Failed("Homework Gate didn’t answer. Check the internet connection and try again.");
             return;
         }
         if (await window.Go(link))
-            _places.Log("homework: opened signed in, in the app", Microsoft.Extensions.Logging.LogLevel.Information);
+            _places.Log("homework: opened signed in, in the app", LogLevel.Information);
         else
         {
             window.Close();
@@ -320,17 +320,17 @@ sealed class TrayContext : ApplicationContext
             {
                 var link = await new Core.Api(_http, device.Server).StudentLinkAsync(device.Token);
                 url = link.To(path);
-                _places.Log("homework: opened signed in", Microsoft.Extensions.Logging.LogLevel.Information);
+                _places.Log("homework: opened signed in", LogLevel.Information);
             }
             catch (Core.PrintRefused by) when (by.Unlinked) { Unlinked(); }
             catch (Exception e)
             {
                 _places.Log("homework: couldn't sign him in, opening the address: " + e.Message,
-                    Microsoft.Extensions.Logging.LogLevel.Warning);
+                    LogLevel.Warning);
             }
         }
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-        catch (Exception e) { _places.Log("homework: couldn't open the browser: " + e.Message, Microsoft.Extensions.Logging.LogLevel.Error); }
+        catch (Exception e) { _places.Log("homework: couldn't open the browser: " + e.Message, LogLevel.Error); }
     }
 
     protected override void Dispose(bool disposing)

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Extensions.Logging;
 using Core = HomeworkGate.Core;
 
 namespace HomeworkGate;
@@ -34,7 +35,7 @@ static class Updater
         try { offer = await new Core.Api(http, device.Server).UpdateAsync(device.Token, Me); }
         catch (Core.PrintRefused by) when (by.Unlinked) { return 0; }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException)
-        { places.Log("update: couldn't ask the server: " + e.Message, Microsoft.Extensions.Logging.LogLevel.Warning); return 0; }
+        { places.Log("update: couldn't ask the server: " + e.Message, LogLevel.Warning); return 0; }
         if (offer is null) return 0;
 
         var publisher = Signature.Publisher(Installer.InstalledExe);
@@ -42,12 +43,12 @@ static class Updater
         {
             // An unsigned build has nobody to compare the signature against, and this laptop is not a place to find out.
             places.Log($"update: {offer.Version} ({offer.Build}) is out, but this build isn't signed, so it doesn't update itself",
-                Microsoft.Extensions.Logging.LogLevel.Information);
+                LogLevel.Information);
             return 0;
         }
 
         places.Log($"update: {Me.Version} ({Me.Build}) to {offer.Version} ({offer.Build}), downloading",
-            Microsoft.Extensions.Logging.LogLevel.Information);
+            LogLevel.Information);
         Directory.CreateDirectory(Dir);
         var downloaded = Path.Combine(Dir, $"HomeworkGate-{offer.Build}.exe");
         try
@@ -72,7 +73,7 @@ static class Updater
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException)
         {
-            places.Log($"update: {offer.Build} failed: {e.Message}", Microsoft.Extensions.Logging.LogLevel.Error);
+            places.Log($"update: {offer.Build} failed: {e.Message}", LogLevel.Error);
             try { File.Delete(downloaded); } catch (Exception) { }
             return 1;
         }
@@ -82,13 +83,13 @@ static class Updater
             { UseShellExecute = false, CreateNoWindow = true })!;
         if (!after.WaitForExit(180000) || after.ExitCode != 0)
             places.Log($"update: {offer.Build} is in place but didn't finish setting up (exit {(after.HasExited ? after.ExitCode : -1)})",
-                Microsoft.Extensions.Logging.LogLevel.Error);
+                LogLevel.Error);
         return 0;
     }
 
     private static int Refuse(Core.Places places, string file, string why)
     {
-        places.Log(why, Microsoft.Extensions.Logging.LogLevel.Error);
+        places.Log(why, LogLevel.Error);
         try { File.Delete(file); } catch (Exception) { }
         return 1;
     }
@@ -105,12 +106,12 @@ static class Updater
             Installer.RestartLockService();
             Installer.RegisterInstalled();
             File.WriteAllText(InstalledFile, JsonSerializer.Serialize(Me));
-            places.Log($"update: now {Me.Version} ({Me.Build})", Microsoft.Extensions.Logging.LogLevel.Information);
+            places.Log($"update: now {Me.Version} ({Me.Build})", LogLevel.Information);
             return 0;
         }
         catch (Exception e)
         {
-            places.Log($"update: finishing {Me.Build} failed: {e.Message}", Microsoft.Extensions.Logging.LogLevel.Error);
+            places.Log($"update: finishing {Me.Build} failed: {e.Message}", LogLevel.Error);
             return 1;
         }
     }
